@@ -145,8 +145,7 @@ namespace FenteNor.Reader
         public void TagReadComplete(string ReadTag)
         {
             ReaderDataComplete e = new ReaderDataComplete(ReadTag);
-            // Throws when no handler is attached to TagData.
-            TagData(this, e);
+            TagData?.Invoke(this, e);
         }
 
         public static bool IsNumeric(string stringToTest)
@@ -185,7 +184,7 @@ namespace FenteNor.Reader
                 ProcessedData = IncomingData.Substring(0, ProcessedPacketDelimiter + 1);
            
                 // if this is a real tag response (e.g. 004B4B4B) the pass it to the TagReadComplete event
-                if (IsNumeric(ProcessedData.Substring(0, 6)))
+                if (ProcessedData.Length >= 6 && IsNumeric(ProcessedData.Substring(0, 6)))
                     Instance.TagReadComplete(ProcessedData);
 
                 // The consumed packet and its newline are removed, and any partial packet stays

@@ -6,7 +6,7 @@ using System.IO.Ports;
 using System.Threading;
 using Xunit;
 
-// Active keeps static state (Instance, the incoming text): tests that open ports run one at a time.
+// Each port test starts its own stubs/reader; they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace FenteNor.Reader.Tests
@@ -89,10 +89,13 @@ namespace FenteNor.Reader.Tests
         public void HexPacketsRaiseTagDataAndCutPacketsWaitForTheirRest()
         {
             using var reader = new ReaderEnd(17);
+            var active = new Active(17);
+            reader.Port.Write("65432101\r\n");  // no handler yet: dropped
+            Thread.Sleep(500);
             var tags = new BlockingCollection<ReaderDataComplete>();
-            new Active(17).TagData += (source, e) => tags.Add(e);
+            active.TagData += (source, e) => tags.Add(e);
 
-            reader.Port.Write("12345601\r\nReader ready\r\nABCDEF0");
+            reader.Port.Write("12345601\r\nOK\r\nReader ready\r\nABCDEF0");
             Assert.True(tags.TryTake(out var first, 5000));
             Assert.Equal("123456", first.TagDataString);
             Assert.True(first.BatteryOK);
