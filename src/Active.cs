@@ -17,18 +17,16 @@ namespace FenteNor.Reader
         private const int LONG_RANGE = 1;
 
         /// <summary>
-        /// The static handler routes packets through this, so the last Active constructed receives
-        /// all tag events.
+        /// The last Active constructed.
         /// </summary>
         public static Active Instance;
 
         // Events: to be delegated to the window class of the application
         public event TagRead TagData;
         /// <summary>
-        /// Static buffer shared by every Active instance, so two readers would interleave their
-        /// text.
+        /// This reader's text that has not yet made a whole packet.
         /// </summary>
-        static string IncomingData;
+        string IncomingData;
         private int ConfigurationByte;
          // Serial port object used to access the serial port.
         private SerialPort sp = new SerialPort();
@@ -163,7 +161,7 @@ namespace FenteNor.Reader
             }
         }
 
-        public static void TagDataCharReceived(object source, SerialDataReceivedEventArgs e)
+        public void TagDataCharReceived(object source, SerialDataReceivedEventArgs e)
         {
             SerialPort sp = (SerialPort)source;
             IncomingData += sp.ReadExisting();
@@ -185,7 +183,7 @@ namespace FenteNor.Reader
            
                 // if this is a real tag response (e.g. 004B4B4B) the pass it to the TagReadComplete event
                 if (ProcessedData.Length >= 6 && IsNumeric(ProcessedData.Substring(0, 6)))
-                    Instance.TagReadComplete(ProcessedData);
+                    TagReadComplete(ProcessedData);
 
                 // The consumed packet and its newline are removed, and any partial packet stays
                 // buffered for the next DataReceived call.
