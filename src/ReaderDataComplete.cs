@@ -22,7 +22,7 @@ namespace FenteNor.Reader
                 TagDataString = ReceivedTagData.Substring(0, 6);
                 // The status pair is parsed as decimal, so non-digit characters make Convert
                 // throw.
-                int TagBatteryOK = System.Convert.ToInt16((ReceivedTagData.Substring(6, 2)));
+                int TagBatteryOK = System.Convert.ToInt16(ReceivedTagData.Substring(6, 2));
                 if ((TagBatteryOK & 2) == 0)
                     BatteryOK = true;
                 else
